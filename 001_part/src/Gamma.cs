@@ -55,7 +55,7 @@ internal sealed class Gamma : Form {
   "https://github.com/rexglue/rexglue-sdk"
  };
 
- static string P(string s) { return Path.Combine(root, s); }
+ static string P(string s) { return Path.Combine(root, s.Replace('\\', Path.DirectorySeparatorChar)); }
  static string A(string s) { return P(@"Gamma\Assets\" + s); }
  [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
  static extern uint GetPrivateProfileInt(string section, string name, int def, string file);

@@ -58,7 +58,7 @@ static class Art
     /// once. Callers must not dispose the result. Black text asks for italic and falls back to
     /// regular if the family lacks it.
     /// </summary>
-    public static Font Font(int n, bool black)
+    public static Font Font(int n, bool black = false)
     {
         string key = n + "_" + black;
         if (!text.ContainsKey(key))

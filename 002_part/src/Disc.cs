@@ -122,7 +122,7 @@ internal sealed class Disc
     /// </summary>
     static string Canonical(string root, string relative)
     {
-        string full = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+        string full = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         string path = Path.GetFullPath(Path.Combine(full, relative.Replace('/', '\\')));
         if (!path.StartsWith(full, StringComparison.OrdinalIgnoreCase) || path.Length > 246)
             throw new IOException("Invalid output path / Слишком длинный путь.");
@@ -491,7 +491,7 @@ internal sealed class Disc
         // Processes whose module path cannot be read are ignored; one running from inside dest
         // stops the update.
         foreach (var process in Process.GetProcessesByName("incredible_hulk"))
-            using (process) { string p; try { p = process.MainModule.FileName; } catch { continue; } if (p.StartsWith(dest + "\\", StringComparison.OrdinalIgnoreCase)) throw new IOException(en ? "Close the game first." : "Сначала закрой игру."); }
+            using (process) { string p; try { p = process.MainModule.FileName; } catch { continue; } if (p.StartsWith(dest + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new IOException(en ? "Close the game first." : "Сначала закрой игру."); }
         string parent = Path.GetDirectoryName(dest), work = Guid.NewGuid().ToString("N"), staging = Path.Combine(parent, ".Gamma-" + work);
         // The timestamp plus six GUID characters gives each update its own backup folder.
         string backup = Path.Combine(dest, "Gamma", "Backups", "Beta-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + work.Substring(0, 6));
@@ -516,7 +516,7 @@ internal sealed class Disc
             string[] files = Directory.GetFiles(staging, "*", SearchOption.AllDirectories);
             foreach (string from in files)
             {
-                string rel = from.Substring(staging.Length + 1), to = Canonical(dest, rel); CheckFolders(dest, to);
+                string rel = from.Substring(staging.Length + 1).Replace(Path.DirectorySeparatorChar, '\\'), to = Canonical(dest, rel); CheckFolders(dest, to);
                 // Every staged file must fall within the allowed update set before any file in
                 // dest is touched.
                 if (!rel.StartsWith("Gamma\\Assets\\") && !rel.StartsWith("Gamma\\Direct\\") && rel != "Project GAMMA.exe" && rel != "README.txt" && rel != "Gamma.version") throw new IOException("Update scope");

@@ -1,0 +1,19 @@
+#!/bin/sh
+# Builds both programs and checks their jobs under Mono and Xvfb; exits non-zero on the first failure.
+set -e
+cd "$(dirname "$0")/.."
+./build.sh
+export MONO_IOMAP=all PATH="$PWD/stubs:$PATH"
+fail() { echo "FAIL: $*"; exit 1; }
+app="$PWD/out/app"
+# Launcher preview renders every tab and reads its settings through the kernel32 stand-in.
+rm -rf "$app/Gamma/QA"; printf '[PC]\r\nFullscreen=0\r\nWidth=1600\r\n' > "$app/Gamma/settings.ini"
+(cd "$app" && xvfb-run -a mono "Project GAMMA.exe" --preview) || fail "launcher preview: $(cat "$app/Gamma/QA/launcher-error.txt")"
+for i in 0 1 2 3 4 5; do [ -s "$app/Gamma/QA/gamma-$i.png" ] || fail "launcher tab $i"; done
+grep -q -- "--window_width=1600 " "$app/Gamma/QA/launch.txt" || fail "settings.ini not read"
+grep -q -- "--log_file=$app/logs/gamma.log\"" "$app/Gamma/QA/launch.txt" || fail "log path"
+rm "$app/Gamma/settings.ini"
+# Setup preview draws its first screen with the embedded fonts and logo.
+rm -f out/setup.png; xvfb-run -a mono out/Project-Gamma-Setup.exe --preview "$PWD/out/setup.png" || fail "setup preview"
+[ -s out/setup.png ] || fail "setup preview image"
+echo "all tests passed"
