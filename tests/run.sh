@@ -13,6 +13,9 @@ for i in 0 1 2 3 4 5; do [ -s "$app/Gamma/QA/gamma-$i.png" ] || fail "launcher t
 grep -q -- "--window_width=1600 " "$app/Gamma/QA/launch.txt" || fail "settings.ini not read"
 grep -q -- "--log_file=$app/logs/gamma.log\"" "$app/Gamma/QA/launch.txt" || fail "log path"
 rm "$app/Gamma/settings.ini"
+# A real launcher start plays its music through the winmm stand-in.
+rm -f out/wave.raw; (cd "$app" && GAMMA_WAVE_OUT="$PWD/../wave.raw" timeout 8 xvfb-run -a mono "Project GAMMA.exe") || [ $? = 124 ] || fail "launcher start"
+grep -q "Opened Windows audio" "$app/Gamma/QA/sound.log" && [ -s out/wave.raw ] || fail "launcher sound"
 # Setup preview draws its first screen with the embedded fonts and logo.
 rm -f out/setup.png; xvfb-run -a mono out/Project-Gamma-Setup.exe --preview "$PWD/out/setup.png" || fail "setup preview"
 [ -s out/setup.png ] || fail "setup preview image"
