@@ -19,4 +19,11 @@ grep -q "Opened Windows audio" "$app/Gamma/QA/sound.log" && [ -s out/wave.raw ] 
 # Setup preview draws its first screen with the embedded fonts and logo.
 rm -f out/setup.png; xvfb-run -a mono out/Project-Gamma-Setup.exe --preview "$PWD/out/setup.png" || fail "setup preview"
 [ -s out/setup.png ] || fail "setup preview image"
+# Update channel: no newer release, newer release downloaded, wrong digest refused, channel down.
+mcs -nologo -out:out/update-test.exe -r:System.Net.Http tests/UpdateTest.cs 001_part/src/UpdateChannel.cs 002_part/src/VersionInfo.cs
+release() { python3 stubs/release_server.py out "$1" 18421 $2 & pid=$!; sleep 1; r=$(GAMMA_RELEASES=http://127.0.0.1:18421 mono out/update-test.exe); kill $pid; wait $pid 2>/dev/null || true; echo "$r"; }
+[ "$(release 0.1.2)" = "none" ] || fail "update: same version offered"
+[ "$(release 0.2.0)" = "fetched 0.2.0 True" ] || fail "update: newer release"
+[ "$(release 0.2.0 --bad-digest)" = "bad digest" ] || fail "update: wrong digest accepted"
+[ "$(GAMMA_RELEASES=http://127.0.0.1:18421 mono out/update-test.exe)" = "unavailable" ] || fail "update: channel down"
 echo "all tests passed"
