@@ -5,5 +5,4 @@ int SetForegroundWindow(void *w) { return 1; }
 int ShowWindowAsync(void *w, int n) { return 1; }
 int IsIconic(void *w) { return 0; }
 int ReleaseCapture(void) { return 1; }
-intptr_t SendMessageW(void *w, int m, intptr_t wp, intptr_t lp) { return 0; }
 intptr_t SendMessage(void *w, int m, intptr_t wp, intptr_t lp) { return 0; }
