@@ -9,6 +9,7 @@ command -v xauth >/dev/null || need="$need xauth"
 command -v npm >/dev/null || need="$need npm"
 command -v gcc >/dev/null || need="$need gcc"
 command -v zip >/dev/null || need="$need zip"
+command -v xdotool >/dev/null || need="$need xdotool"
 [ -x /usr/bin/python3 ] && /usr/bin/python3 -c "import fontTools" 2>/dev/null || need="$need python3-fonttools"
 if [ -n "$need" ]; then apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y $need; fi
 rm -rf out && mkdir -p out/app/Gamma/Assets out/app/Gamma/Direct out/fonts
@@ -28,17 +29,17 @@ cp out/fonts/package/700Bold/Oswald_700Bold.ttf out/app/Gamma/Assets/Oswald-700.
 mcs -nologo -out:out/assets.exe -r:System.Drawing stubs/Assets.cs
 mono out/assets.exe out/app/Gamma/Assets
 mv out/app/Gamma/Assets/Mark.png out/Mark.png
-dllmap() {
-  printf '<configuration>\n <dllmap dll="kernel32.dll" target="%s/libkernel32.so"/>\n <dllmap dll="user32.dll" target="%s/libuser32.so"/>\n <dllmap dll="winmm.dll" target="%s/libwinmm.so"/>\n</configuration>\n' "$2" "$2" "$2" > "$1.config"
-}
+# Mono maps kernel32 to itself, so the three Windows libraries are mapped to the stand-ins in a copy
+# of Mono's own config that the start commands name in MONO_CONFIG.
+maps=$(for lib in kernel32 user32 winmm; do printf '<dllmap dll="%s.dll" target="%s/out/lib%s.so"/>' $lib "$PWD" $lib; done)
+sed "s#</configuration>#$maps</configuration>#" /etc/mono/config > out/mono.config
 refs="-r:System.Windows.Forms -r:System.Drawing -r:System.Net.Http -r:Microsoft.CSharp -r:System.IO.Compression"
 mcs -nologo -target:winexe -out:"out/app/Project GAMMA.exe" -win32icon:out/app/Gamma/Assets/Gamma.ico $refs 001_part/src/*.cs 002_part/src/VersionInfo.cs
-dllmap "out/app/Project GAMMA.exe" "$PWD/out"
 echo 0.1.2 > out/app/Gamma.version
 printf 'Project Gamma 0.1.2\r\nStart Project GAMMA.exe from this folder.\r\n' > out/app/README.txt
-rm -f out/Package.zip && (cd out/app && zip -qr ../Package.zip .)
+rm -f out/Package.zip && (cd out/app && zip -qrD ../Package.zip .)
+python3 stubs/game.py out
 mcs -nologo -target:winexe -out:out/Project-Gamma-Setup.exe -win32icon:out/app/Gamma/Assets/Gamma.ico $refs \
   -resource:out/Package.zip,Package.zip -resource:out/app/Gamma/Assets/GS06Exo2BlackItalic.ttf,Black \
   -resource:out/app/Gamma/Assets/GS06Exo2SemiBold.ttf,SemiBold -resource:out/Mark.png,Mark \
-  $( [ -f out/Disc.manifest ] && echo -resource:out/Disc.manifest,Disc.manifest ) 002_part/src/*.cs
-dllmap out/Project-Gamma-Setup.exe "$PWD/out"
+  -resource:out/Disc.manifest,Disc.manifest 002_part/src/*.cs

@@ -3,7 +3,7 @@
 set -e
 cd "$(dirname "$0")/.."
 ./build.sh
-export MONO_IOMAP=all PATH="$PWD/stubs:$PATH"
+export MONO_IOMAP=all MONO_CONFIG="$PWD/out/mono.config" PATH="$PWD/stubs:$PATH"
 fail() { echo "FAIL: $*"; exit 1; }
 app="$PWD/out/app"
 # Launcher preview renders every tab and reads its settings through the kernel32 stand-in.
@@ -26,4 +26,36 @@ release() { python3 stubs/release_server.py out "$1" 18421 $2 & pid=$!; sleep 1;
 [ "$(release 0.2.0)" = "fetched 0.2.0 True" ] || fail "update: newer release"
 [ "$(release 0.2.0 --bad-digest)" = "bad digest" ] || fail "update: wrong digest accepted"
 [ "$(GAMMA_RELEASES=http://127.0.0.1:18421 mono out/update-test.exe)" = "unavailable" ] || fail "update: channel down"
+# Setup installs from the made-up game copy as a folder, a ZIP and a disc image, and builds the music.
+t="$PWD/out/t"; rm -rf "$t"; mkdir -p "$t"
+setup() { mono out/Project-Gamma-Setup.exe "$@"; }
+game="TRG/Base/IncredibleHulk/games/incredible_hulk/game"
+for src in game game.zip game.iso; do
+  setup --install "out/$src" "$t/$src" || fail "install from $src"
+  cmp -s out/game/data/xenon/WAVEBANK.ARC "$t/$src/$game/data/xenon/WAVEBANK.ARC" && [ -f "$t/$src/Project GAMMA.exe" ] && [ -d "$t/$src/Gamma/Saves" ] || fail "installed files from $src"
+done
+[ "$(wc -c < "$t/game/Gamma/Assets/iron.wav")" = 10240044 ] && [ "$(tr -d '\0' < "$t/game/Gamma/Assets/gamma.wav" | wc -c)" -gt 5000000 ] || fail "music from WAVEBANK.ARC"
+# Refused: a changed file, an unsafe ZIP path, a folder that is not empty, a destination over 145 characters.
+cp -r out/game "$t/bad" && printf X | dd of="$t/bad/data/xenon/levels/L03.pak" bs=1 seek=9 conv=notrunc 2>/dev/null
+! setup --install "$t/bad" "$t/x" && [ ! -e "$t/x" ] || fail "changed file accepted"
+python3 -c "import zipfile; zipfile.ZipFile('$t/evil.zip', 'w').writestr('game/../default.xex', 'x')"
+! setup --install "$t/evil.zip" "$t/x" && [ ! -e "$t/x" ] || fail "unsafe ZIP path accepted"
+! setup --install out/game "$t/game" && [ -z "$(ls "$t"/.Gamma-* 2>/dev/null)" ] || fail "non-empty destination accepted"
+! setup --install out/game "$t/$(printf '%0150d' 0)" || fail "long destination accepted"
+# Update: an older install is refreshed with a backup; a newer one, changed disc files and a failed commit are refused.
+a="$t/game.zip"; echo 0.1.0 > "$a/Gamma.version"; echo old > "$a/README.txt"
+setup --update "$a" && [ "$(cat "$a/Gamma.version")" = 0.1.2 ] && [ "$(cat "$a"/Gamma/Backups/*/README.txt)" = old ] || fail "update"
+echo 0.2.0 > "$a/Gamma.version"; ! setup --update "$a" || fail "newer install updated"
+echo 0.1.0 > "$a/Gamma.version"; cp "$t/bad/data/xenon/levels/L03.pak" "$t/game.iso/$game/default.xex"
+! setup --update "$t/game.iso" || fail "changed disc files accepted"
+rm -r "$a/Gamma/Backups"/* "$a/Gamma/Assets/tick.wav"; mkdir "$a/Gamma/Assets/tick.wav"; echo old > "$a/README.txt"
+sums() { (cd "$a" && find . -type f ! -path './Gamma/Backups/*' | sort | xargs -d '\n' md5sum); }
+before=$(sums); ! setup --update "$a" && [ "$(sums)" = "$before" ] || fail "update rollback"
+# Play from the installed copy (Return key): the stand-in game runs, its log and exit code land in the
+# session summary; F11 writes the fullscreen setting back to settings.ini.
+chmod +x "$t/game/Gamma/Direct/incredible_hulk.exe"
+(cd "$t/game" && GAMMA_STUB_EXIT=3 timeout 40 xvfb-run -a sh -c 'mono "Project GAMMA.exe" & sleep 6; xdotool mousemove 300 300 key F11 key Return; sleep 6; kill $!') || true
+s="$t/game/logs/last-session.txt"
+grep -q "^0x00000003" "$s" && grep -q "^#adapter .*NVIDIA Stand-in GPU" "$s" && grep -q "stand-in console line" "$s" || fail "play: $(cat "$s")"
+grep -q "^Fullscreen=" "$t/game/Gamma/settings.ini" && grep -q "Opened Windows audio" "$t/game/Gamma/QA/sound.log" || fail "settings write or music"
 echo "all tests passed"
