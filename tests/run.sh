@@ -26,6 +26,9 @@ release() { python3 stubs/release_server.py out "$1" 18421 $2 & pid=$!; sleep 1;
 [ "$(release 0.2.0)" = "fetched 0.2.0 True" ] || fail "update: newer release"
 [ "$(release 0.2.0 --bad-digest)" = "bad digest" ] || fail "update: wrong digest accepted"
 [ "$(GAMMA_RELEASES=http://127.0.0.1:18421 mono out/update-test.exe)" = "unavailable" ] || fail "update: channel down"
+# Session log: rotation, exit code and crash report, report rules, saved summary, redaction, failed launch.
+mcs -nologo -out:out/sessionlog-test.exe tests/SessionLogTest.cs 001_part/src/SessionLog.cs
+mono out/sessionlog-test.exe "$app/Gamma/Direct/incredible_hulk.exe" || fail "session log"
 # Setup installs from the made-up game copy as a folder, a ZIP and a disc image, and builds the music.
 t="$PWD/out/t"; rm -rf "$t"; mkdir -p "$t"
 setup() { mono out/Project-Gamma-Setup.exe "$@"; }
@@ -58,4 +61,8 @@ chmod +x "$t/game/Gamma/Direct/incredible_hulk.exe"
 s="$t/game/logs/last-session.txt"
 grep -q "^0x00000003" "$s" && grep -q "^#adapter .*NVIDIA Stand-in GPU" "$s" && grep -q "stand-in console line" "$s" || fail "play: $(cat "$s")"
 grep -q "^Fullscreen=" "$t/game/Gamma/settings.ini" && grep -q "Opened Windows audio" "$t/game/Gamma/QA/sound.log" || fail "settings write or music"
+# The mixer refuses a sound that is not 16-bit stereo 32000 Hz.
+python3 -c "import wave; w = wave.open('$t/game.iso/Gamma/Assets/tick.wav', 'wb'); w.setnchannels(1); w.setsampwidth(2); w.setframerate(22050); w.writeframes(bytes(400))"
+(cd "$t/game.iso" && timeout 6 xvfb-run -a mono "Project GAMMA.exe") || true
+grep -q "Error Format: tick" "$t/game.iso/Gamma/QA/sound.log" || fail "mixer took a mono 22050 Hz sound"
 echo "all tests passed"
