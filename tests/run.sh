@@ -45,6 +45,15 @@ python3 -c "import zipfile; zipfile.ZipFile('$t/evil.zip', 'w').writestr('game/.
 ! setup --install "$t/evil.zip" "$t/x" && [ ! -e "$t/x" ] || fail "unsafe ZIP path accepted"
 ! setup --install out/game "$t/game" && [ -z "$(ls "$t"/.Gamma-* 2>/dev/null)" ] || fail "non-empty destination accepted"
 ! setup --install out/game "$t/$(printf '%0150d' 0)" || fail "long destination accepted"
+# A folder holding only a ZIP of the disc image installs through the image; two archives are refused.
+mkdir "$t/only" "$t/two"; python3 -c "import zipfile; zipfile.ZipFile('$t/only/iso.zip', 'w', zipfile.ZIP_DEFLATED).write('out/game.iso', 'game.iso')"
+setup --install "$t/only" "$t/x" && cmp -s out/game/default.xex "$t/x/$game/default.xex" || fail "install from a ZIP of the image"
+ln out/game.iso "$t/two/a.iso"; ln out/game.zip "$t/two/b.zip"; ! setup --install "$t/two" "$t/y" || fail "two archives accepted"
+# Disc.manifest rules: 115 rows with default.xex first, and safe paths.
+manifest() { mcs -nologo -out:out/disc-test.exe -r:System.IO.Compression -resource:out/Package.zip,Package.zip -resource:"$1",Disc.manifest tests/DiscTest.cs 002_part/src/Disc.cs 002_part/src/Music.cs; mono out/disc-test.exe out/game "$t/m"; }
+head -114 out/Disc.manifest > "$t/short"; sed '1{h;d};2G' out/Disc.manifest > "$t/order"; sed '$s/ data.*/ data\/..\/x/' out/Disc.manifest > "$t/unsafe"
+[ "$(manifest "$t/short")" = "InvalidDataException: Disc.manifest" ] && [ "$(manifest "$t/order")" = "InvalidDataException: Disc.manifest" ] || fail "manifest count or order"
+[ "$(manifest "$t/unsafe")" = "InvalidDataException: Unsafe path in archive." ] && [ "$(manifest out/Disc.manifest)" = installed ] || fail "manifest paths"
 # Update: an older install is refreshed with a backup; a newer one, changed disc files and a failed commit are refused.
 a="$t/game.zip"; echo 0.1.0 > "$a/Gamma.version"; echo old > "$a/README.txt"
 setup --update "$a" && [ "$(cat "$a/Gamma.version")" = 0.1.2 ] && [ "$(cat "$a"/Gamma/Backups/*/README.txt)" = old ] || fail "update"
