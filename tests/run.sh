@@ -70,6 +70,11 @@ chmod +x "$t/game/Gamma/Direct/incredible_hulk.exe"
 s="$t/game/logs/last-session.txt"
 grep -q "^0x00000003" "$s" && grep -q "^#adapter .*NVIDIA Stand-in GPU" "$s" && grep -q "stand-in console line" "$s" || fail "play: $(cat "$s")"
 grep -q "^Fullscreen=" "$t/game/Gamma/settings.ini" && grep -q "Opened Windows audio" "$t/game/Gamma/QA/sound.log" || fail "settings write or music"
+# The update refuses while the installed game runs; the launcher's update hand-off (--upgrade) updates in the window.
+echo 0.1.0 > "$t/game/Gamma.version"; GAMMA_STUB_SECONDS=10 "$t/game/Gamma/Direct/incredible_hulk.exe" >/dev/null & sleep 1
+! setup --update "$t/game" || fail "update while the game runs"; kill $!
+timeout 15 xvfb-run -a mono out/Project-Gamma-Setup.exe --upgrade "$t/game" 999999 || true
+[ "$(cat "$t/game/Gamma.version")" = 0.1.2 ] || fail "upgrade from the launcher"
 # The mixer refuses a sound that is not 16-bit stereo 32000 Hz.
 python3 -c "import wave; w = wave.open('$t/game.iso/Gamma/Assets/tick.wav', 'wb'); w.setnchannels(1); w.setsampwidth(2); w.setframerate(22050); w.writeframes(bytes(400))"
 (cd "$t/game.iso" && timeout 6 xvfb-run -a mono "Project GAMMA.exe") || true
