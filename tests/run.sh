@@ -29,12 +29,13 @@ release() { python3 stubs/release_server.py out "$1" 18421 $2 & pid=$!; sleep 1;
 # Session log: rotation, exit code and crash report, report rules, saved summary, redaction, failed launch.
 mcs -nologo -out:out/sessionlog-test.exe tests/SessionLogTest.cs 001_part/src/SessionLog.cs
 mono out/sessionlog-test.exe "$app/Gamma/Direct/incredible_hulk.exe" || fail "session log"
-# Setup installs from the made-up game copy as a folder, a ZIP and a disc image, and builds the music.
+# Setup installs from the made-up game copy as a folder, a ZIP and a disc image (destination typed with a
+# trailing separator), and builds the music.
 t="$PWD/out/t"; rm -rf "$t"; mkdir -p "$t"
 setup() { mono out/Project-Gamma-Setup.exe "$@"; }
 game="TRG/Base/IncredibleHulk/games/incredible_hulk/game"
 for src in game game.zip game.iso; do
-  setup --install "out/$src" "$t/$src" || fail "install from $src"
+  setup --install "out/$src" "$t/$src/" || fail "install from $src"
   cmp -s out/game/data/xenon/WAVEBANK.ARC "$t/$src/$game/data/xenon/WAVEBANK.ARC" && [ -f "$t/$src/Project GAMMA.exe" ] && [ -d "$t/$src/Gamma/Saves" ] || fail "installed files from $src"
 done
 [ "$(wc -c < "$t/game/Gamma/Assets/iron.wav")" = 10240044 ] && [ "$(tr -d '\0' < "$t/game/Gamma/Assets/gamma.wav" | wc -c)" -gt 5000000 ] || fail "music from WAVEBANK.ARC"

@@ -483,7 +483,7 @@ internal sealed class Disc
     }
     public static void Update(string output, bool en, CancellationToken token, Action<int, string, string> report)
     {
-        string dest = Path.GetFullPath(output).TrimEnd('\\');
+        string dest = Path.GetFullPath(output).TrimEnd('\\', Path.DirectorySeparatorChar);
         if (!Installed(dest)) throw new IOException(en ? "Select the folder containing an installed copy of Gamma." : "Выбери папку установленной беты Gamma.");
         string old = File.ReadAllText(Path.Combine(dest, "Gamma.version")).Trim();
         // Version parsing throws on a malformed version file, which also stops the update.
@@ -573,7 +573,7 @@ internal sealed class Disc
     public static void Install(string source, string output, bool en, CancellationToken token, Action<int, string, string> report)
     {
         if (string.IsNullOrWhiteSpace(source) || string.IsNullOrWhiteSpace(output)) throw new IOException(en ? "Choose the game and destination." : "Выбери игру и папку установки.");
-        string dest = Path.GetFullPath(output).TrimEnd('\\');
+        string dest = Path.GetFullPath(output).TrimEnd('\\', Path.DirectorySeparatorChar);
         string parent = Path.GetDirectoryName(dest);
         // Destination paths are limited to 145 characters so files deep in the install fit under
         // Canonical's 246-character limit.
