@@ -65,11 +65,12 @@ rm -r "$a/Gamma/Backups"/* "$a/Gamma/Assets/tick.wav"; mkdir "$a/Gamma/Assets/ti
 sums() { (cd "$a" && find . -type f ! -path './Gamma/Backups/*' | sort | xargs -d '\n' md5sum); }
 before=$(sums); ! setup --update "$a" && [ "$(sums)" = "$before" ] || fail "update rollback"
 # Play from the installed copy (Return key): the stand-in game runs, its log and exit code land in the
-# session summary; F11 writes the fullscreen setting back to settings.ini.
-chmod +x "$t/game/Gamma/Direct/incredible_hulk.exe"
+# session summary; the save is backed up first; F11 writes the fullscreen setting back to settings.ini.
+chmod +x "$t/game/Gamma/Direct/incredible_hulk.exe"; mkdir -p "$t/game/Gamma/Saves/u1"; echo save-data-0123456789 > "$t/game/Gamma/Saves/u1/HULK.SAV"
 (cd "$t/game" && GAMMA_STUB_EXIT=3 timeout 40 xvfb-run -a sh -c 'mono "Project GAMMA.exe" & sleep 6; xdotool mousemove 300 300 key F11 key Return; sleep 6; kill $!') || true
 s="$t/game/logs/last-session.txt"
 grep -q "^0x00000003" "$s" && grep -q "^#adapter .*NVIDIA Stand-in GPU" "$s" && grep -q "stand-in console line" "$s" || fail "play: $(cat "$s")"
+cmp -s "$t/game/Gamma/Saves/u1/HULK.SAV" "$t"/game/Gamma/Backups/*.sav || fail "save backup"
 grep -q "^Fullscreen=" "$t/game/Gamma/settings.ini" && grep -q "Opened Windows audio" "$t/game/Gamma/QA/sound.log" || fail "settings write or music"
 # The update refuses while the installed game runs; the launcher's update hand-off (--upgrade) updates in the window.
 echo 0.1.0 > "$t/game/Gamma.version"; GAMMA_STUB_SECONDS=10 "$t/game/Gamma/Direct/incredible_hulk.exe" >/dev/null & sleep 1
