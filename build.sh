@@ -27,8 +27,7 @@ for src, dst in [("900Black_Italic/Exo2_900Black_Italic", "GS06Exo2BlackItalic")
 PY
 cp out/fonts/package/700Bold/Oswald_700Bold.ttf out/app/Gamma/Assets/Oswald-700.ttf
 mcs -nologo -out:out/assets.exe -r:System.Drawing stubs/Assets.cs
-mono out/assets.exe out/app/Gamma/Assets
-mv out/app/Gamma/Assets/Mark.png out/Mark.png
+mono out/assets.exe out/app/Gamma/Assets out
 # Mono maps kernel32 to itself, so the three Windows libraries are mapped to the stand-ins in a copy
 # of Mono's own config that the start commands name in MONO_CONFIG.
 maps=$(for lib in kernel32 user32 winmm; do printf '<dllmap dll="%s.dll" target="%s/out/lib%s.so"/>' $lib "$PWD" $lib; done)

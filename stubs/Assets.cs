@@ -1,7 +1,7 @@
 /*
  * Build-time stand-in for the launcher's art and sound: writes blank placeholder images of the sizes
  * the launcher draws from, short silent-free PCM loops and clicks (16-bit stereo 32000 Hz, the format
- * GammaMixer reads), and a blank Gamma.ico.
+ * GammaMixer reads), and a blank Gamma.ico into the first folder, and the setup's blank Mark.png into the second.
  */
 using System;
 using System.Drawing;
@@ -27,7 +27,7 @@ static class Assets
     static void Main(string[] args)
     {
         string dir = args[0]; Directory.CreateDirectory(dir);
-        Png(dir, "cover.png", 1920, 970); Png(dir, "Gamma.png", 256, 256); Png(dir, "Mark.png", 256, 256);
+        Png(dir, "cover.png", 1920, 970); Png(dir, "Gamma.png", 256, 256); Png(args[1], "Mark.png", 256, 256);
         foreach (string s in new[] { "factory", "alley", "emergence" }) Png(dir, s + ".png", 1920, 738);
         foreach (string s in "LS RS M1 M2 Space Q Esc Tab 1 3 C R Dpad F K".Split(' ')) Png(dir, s + ".png", 64, 64);
         Wav(dir, "gamma", 64000, 220); Wav(dir, "anger", 64000, 247); Wav(dir, "iron", 64000, 262);
