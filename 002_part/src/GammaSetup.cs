@@ -355,8 +355,10 @@ internal sealed class GammaSetup:Form
             Invalidate(); return;
         }
         // Normalizes the rooted path and removes trailing backslashes, so D:\Games\X\ is stored as
-        // D:\Games\X and shown back in the field.
-        path = Path.GetFullPath(path).TrimEnd('\\');
+        // D:\Games\X and shown back in the field. A drive root keeps its backslash, as D: alone
+        // names that drive's current folder.
+        path = Path.GetFullPath(path);
+        if(path != Path.GetPathRoot(path)) path = path.TrimEnd('\\');
         dest.Text = path;
         percent = 0; error = ""; phase = T("Подготовка", "Preparing"); detail = ""; busy = true;
         LayoutFields();
@@ -555,11 +557,15 @@ internal sealed class GammaSetup:Form
                         // Waits up to 15 seconds for the given process only when it is the game
                         // executable in that folder, so the update does not run into files the
                         // process still holds. A process id that no longer exists throws
-                        // ArgumentException, which is ignored.
+                        // ArgumentException, a process that has just exited throws
+                        // InvalidOperationException and an unreadable module throws
+                        // Win32Exception; each is ignored and the update goes on.
                         if(string.Equals(launcher.MainModule.FileName,Path.Combine(args[1],"Project GAMMA.exe"),StringComparison.OrdinalIgnoreCase)) launcher.WaitForExit(15000);
                     }
                 }
                 catch(ArgumentException) { }
+                catch(InvalidOperationException) { }
+                catch(System.ComponentModel.Win32Exception) { }
             }
             using(GammaSetup form=new GammaSetup(preview,upgrade?args[1]:null))
             {
