@@ -33,7 +33,7 @@ mono out/assets.exe out/app/Gamma/Assets out
 maps=$(for lib in kernel32 user32 winmm; do printf '<dllmap dll="%s.dll" target="%s/out/lib%s.so"/>' $lib "$PWD" $lib; done)
 sed "s#</configuration>#$maps</configuration>#" /etc/mono/config > out/mono.config
 refs="-r:System.Windows.Forms -r:System.Drawing -r:System.Net.Http -r:Microsoft.CSharp -r:System.IO.Compression"
-mcs -nologo -target:winexe -out:"out/app/Project GAMMA.exe" -win32icon:out/app/Gamma/Assets/Gamma.ico $refs 001_part/src/*.cs 002_part/src/VersionInfo.cs
+mcs -nologo -target:winexe -out:"out/app/Project GAMMA.exe" -win32icon:out/app/Gamma/Assets/Gamma.ico $refs Launcher/*.cs Setup/VersionInfo.cs
 echo 0.1.2 > out/app/Gamma.version
 printf 'Project Gamma 0.1.2\r\nStart Project GAMMA.exe from this folder.\r\n' > out/app/README.txt
 rm -f out/Package.zip && (cd out/app && zip -qrD ../Package.zip .)
@@ -41,4 +41,4 @@ python3 stubs/game.py out
 mcs -nologo -target:winexe -out:out/Project-Gamma-Setup.exe -win32icon:out/app/Gamma/Assets/Gamma.ico $refs \
   -resource:out/Package.zip,Package.zip -resource:out/app/Gamma/Assets/GS06Exo2BlackItalic.ttf,Black \
   -resource:out/app/Gamma/Assets/GS06Exo2SemiBold.ttf,SemiBold -resource:out/Mark.png,Mark \
-  -resource:out/Disc.manifest,Disc.manifest 002_part/src/*.cs
+  -resource:out/Disc.manifest,Disc.manifest Setup/*.cs

@@ -20,14 +20,14 @@ grep -q "Opened Windows audio" "$app/Gamma/QA/sound.log" && [ -s out/wave.raw ] 
 rm -f out/setup.png; xvfb-run -a mono out/Project-Gamma-Setup.exe --preview "$PWD/out/setup.png" || fail "setup preview"
 [ -s out/setup.png ] || fail "setup preview image"
 # Update channel: no newer release, newer release downloaded, wrong digest refused, channel down.
-mcs -nologo -out:out/update-test.exe -r:System.Net.Http tests/UpdateTest.cs 001_part/src/UpdateChannel.cs 002_part/src/VersionInfo.cs
+mcs -nologo -out:out/update-test.exe -r:System.Net.Http tests/UpdateTest.cs Launcher/UpdateChannel.cs Setup/VersionInfo.cs
 release() { python3 stubs/release_server.py out "$1" 18421 $2 & pid=$!; sleep 1; r=$(GAMMA_RELEASES=http://127.0.0.1:18421 mono out/update-test.exe); kill $pid; wait $pid 2>/dev/null || true; echo "$r"; }
 [ "$(release 0.1.2)" = "none" ] || fail "update: same version offered"
 [ "$(release 0.2.0)" = "fetched 0.2.0 True" ] || fail "update: newer release"
 [ "$(release 0.2.0 --bad-digest)" = "bad digest" ] || fail "update: wrong digest accepted"
 [ "$(GAMMA_RELEASES=http://127.0.0.1:18421 mono out/update-test.exe)" = "unavailable" ] || fail "update: channel down"
 # Session log: rotation, exit code and crash report, report rules, saved summary, redaction, failed launch.
-mcs -nologo -out:out/sessionlog-test.exe tests/SessionLogTest.cs 001_part/src/SessionLog.cs
+mcs -nologo -out:out/sessionlog-test.exe tests/SessionLogTest.cs Launcher/SessionLog.cs
 mono out/sessionlog-test.exe "$app/Gamma/Direct/incredible_hulk.exe" || fail "session log"
 # Setup installs from the made-up game copy as a folder, a ZIP and a disc image (destination typed with a
 # trailing separator), and builds the music.
@@ -51,7 +51,7 @@ mkdir "$t/only" "$t/two"; python3 -c "import zipfile; zipfile.ZipFile('$t/only/i
 setup --install "$t/only" "$t/x" && cmp -s out/game/default.xex "$t/x/$game/default.xex" || fail "install from a ZIP of the image"
 ln out/game.iso "$t/two/a.iso"; ln out/game.zip "$t/two/b.zip"; ! setup --install "$t/two" "$t/y" || fail "two archives accepted"
 # Disc.manifest rules: 115 rows with default.xex first, and safe paths.
-manifest() { mcs -nologo -out:out/disc-test.exe -r:System.IO.Compression -resource:out/Package.zip,Package.zip -resource:"$1",Disc.manifest tests/DiscTest.cs 002_part/src/Disc.cs 002_part/src/Music.cs; mono out/disc-test.exe out/game "$t/m"; }
+manifest() { mcs -nologo -out:out/disc-test.exe -r:System.IO.Compression -resource:out/Package.zip,Package.zip -resource:"$1",Disc.manifest tests/DiscTest.cs Setup/Disc.cs Setup/Music.cs; mono out/disc-test.exe out/game "$t/m"; }
 head -114 out/Disc.manifest > "$t/short"; sed '1{h;d};2G' out/Disc.manifest > "$t/order"; sed '$s/ data.*/ data\/..\/x/' out/Disc.manifest > "$t/unsafe"
 [ "$(manifest "$t/short")" = "InvalidDataException: Disc.manifest" ] && [ "$(manifest "$t/order")" = "InvalidDataException: Disc.manifest" ] || fail "manifest count or order"
 [ "$(manifest "$t/unsafe")" = "InvalidDataException: Unsafe path in archive." ] && [ "$(manifest out/Disc.manifest)" = installed ] || fail "manifest paths"
