@@ -196,15 +196,15 @@ internal sealed class Gamma : Form {
   int w = DisplayWidth(), scale = SceneScale();
   string aa = cfg["AA"] == 0 ? "none" : cfg["AA"] == 1 ? "fxaa" : "fxaa_extreme";
   return "\"--game_data_root=" + data + "\" \"--user_data_root=" + P("Gamma\\Saves") + "\" \"--log_file=" + P("logs\\gamma.log") + "\" --resolution=1080p --d3d12_adapter=-1 --window_width=" + w + " --window_height=" + (w*9/16) +
-   " --fullscreen=" + B("Fullscreen") + " --vsync=" + B("Vsync") + " --store_shaders=true --resolution_scale=" + scale + " --draw_resolution_scale_x=" + scale + " --draw_resolution_scale_y=" + scale + " --d3d12_pipeline_creation_threads=" + cfg["Threads"] +
+   " --fullscreen=" + Flag("Fullscreen") + " --vsync=" + Flag("Vsync") + " --store_shaders=true --resolution_scale=" + scale + " --draw_resolution_scale_x=" + scale + " --draw_resolution_scale_y=" + scale + " --d3d12_pipeline_creation_threads=" + cfg["Threads"] +
    " --swap_post_effect=" + aa + " --anisotropic_override=" + cfg["Aniso"] +
-   " --mnk_mode=" + B("Keyboard") + " --mnk_mouse=" + B("Mouse") + " --mnk_sensitivity=" + (cfg["Sensitivity"]*.01).ToString("0.00", CultureInfo.InvariantCulture) +
+   " --mnk_mode=" + Flag("Keyboard") + " --mnk_mouse=" + Flag("Mouse") + " --mnk_sensitivity=" + (cfg["Sensitivity"]*.01).ToString("0.00", CultureInfo.InvariantCulture) +
    " --keybind_start=Escape --keybind_back=Tab --keybind_a=Space,Return --keybind_b=RMB,E,Backspace --keybind_x=LMB --keybind_y=Q" +
    " --keybind_left_trigger=C --keybind_right_trigger=R --keybind_left_shoulder=1 --keybind_right_shoulder=3" +
    " --keybind_lstick_press=F --keybind_rstick_press=K,MMB --keybind_rstick_up=I --keybind_rstick_down=M --keybind_rstick_left=J --keybind_rstick_right=L" +
    " --keybind_dpad_up=Up --keybind_dpad_down=Down --keybind_dpad_left=Left --keybind_dpad_right=Right";
  }
- string B(string key) { return cfg[key] == 0 ? "false" : "true"; }
+ string Flag(string key) { return cfg[key] == 0 ? "false" : "true"; }
  int Find(Point p) { foreach (var item in hit) if (item.Value.Contains((int)(p.X / scale), (int)(p.Y / scale))) return item.Key; return -1; }
  string SavePath() { return Directory.GetFiles(P(@"Gamma\Saves"), "HULK.SAV", SearchOption.AllDirectories).FirstOrDefault(); }
  void Backup() {
@@ -372,16 +372,16 @@ internal sealed class Gamma : Form {
  void DrawTopBar(){
   Grad(0,0,W,66,C(0x0D1B20),C(0x071115),90);Line(C(0x334742),0,65,W,65)
   ;g.DrawImage(Img("Gamma.png"),19,11,45,45);Label("PROJECT GAMMA",76,10,19,light,2);Label("BETA  1    /    WINDOWS  x64",78,37,11,green);
-  string[]n={T("Главная","Home"),T("Графика","Graphics"),T("Управление","Controls"),T("Звук и меню","Audio & menu"),T("О проекте","About"),T("Консоль","Console")};int[] ws={103,115,146,141,129,117};int x=261;
-  for(int i=0;i<6;i++){int w=ws[i];bool hot=Hot(i==5?9:i,x,0,w,65);
+  string[]names={T("Главная","Home"),T("Графика","Graphics"),T("Управление","Controls"),T("Звук и меню","Audio & menu"),T("О проекте","About"),T("Консоль","Console")};int[] tabWidths={103,115,146,141,129,117};int x=261;
+  for(int i=0;i<6;i++){int w=tabWidths[i];bool hot=Hot(i==5?9:i,x,0,w,65);
    if(tab==i||hot){Grad(x+2,1,w-5,63,Alpha(green,3),Alpha(green,tab==i?54:24));if(tab==i)Fill(green,x+13,62,w-26,3);}
-   Label(n[i],x,0,17,tab==i?green:hot?light:mutedC,2,w,68);x+=w;
+   Label(names[i],x,0,17,tab==i?green:hot?light:mutedC,2,w,68);x+=w;
   }
   Badge(8,1025,14,55,T("RU","EN"),false);
-  bool mh=Hot(7,1094,5,62,54);
-  for(int i=0;i<5;i++){int h=cfg["Music"]==0?4:(int)(6+(1+Math.Sin(watch.ElapsedMilliseconds*.006+i*1.6))*10);Fill(mh?light:cfg["Music"]==0?mutedC:green,1106+i*8,33-h/2,4,h);}
-  Color square=Hot(5,1166,0,51,65)?green:light;Line(square,1181,35,1197,35,2);
-  Color ex=Hot(6,1218,0,62,65)?gold:light;Line(ex,1240,25,1255,40,2);Line(ex,1255,25,1240,40,2);
+  bool musicHot=Hot(7,1094,5,62,54);
+  for(int i=0;i<5;i++){int h=cfg["Music"]==0?4:(int)(6+(1+Math.Sin(watch.ElapsedMilliseconds*.006+i*1.6))*10);Fill(musicHot?light:cfg["Music"]==0?mutedC:green,1106+i*8,33-h/2,4,h);}
+  Color minimizeColor=Hot(5,1166,0,51,65)?green:light;Line(minimizeColor,1181,35,1197,35,2);
+  Color closeColor=Hot(6,1218,0,62,65)?gold:light;Line(closeColor,1240,25,1255,40,2);Line(closeColor,1255,25,1240,40,2);
  }
  void Home(){
   Metal("PROJECT",54,266,148,21,false);Metal("GAMMA",49,295,493,83,true);Label("BETA  1",54,391,16,green,2);
@@ -404,7 +404,7 @@ internal sealed class Gamma : Form {
   Badge(57,238,320,174,T("Дискретная","Dedicated"),cfg["IntegratedGPU"]!=1);Badge(58,422,320,174,T("Встроенная","Integrated"),cfg["IntegratedGPU"]==1);
   Label(T("Если выбранной карты нет, игра использует доступную.","If your GPU is unavailable, the game will use a compatible one."),74,370,15,mutedC);
   Switch(33,74,397,524,T("Во весь экран","Fullscreen"),"Fullscreen");Switch(34,74,442,524,T("Вертикальная синхронизация","Vertical sync"),"Vsync");
-  Label(T("Размер окна","Window size"),74,495,16,light);int[]heights={1280,1600,1920};for(int i=0;i<3;i++)Badge(45+i,74+i*177,526,167,heights[i]+" × "+heights[i]*9/16,cfg["Width"]==heights[i]&&cfg["Fullscreen"]==0);
+  Label(T("Размер окна","Window size"),74,495,16,light);int[]widths={1280,1600,1920};for(int i=0;i<3;i++)Badge(45+i,74+i*177,526,167,widths[i]+" × "+widths[i]*9/16,cfg["Width"]==widths[i]&&cfg["Fullscreen"]==0);
   int scale=SceneScale();Label(T("Сцена  ","Scene  ")+scale*W+" × "+scale*H+T("    /    Вывод  ","    /    Output  ")+DisplayWidth()+" × "+DisplayWidth()*9/16,74,586,15,mutedC);
   Section(T("Качество изображения","Image quality"),675,327);Label(T("Сглаживание","Anti-aliasing"),675,373,16,light);
   for(int i=0;i<3;i++)Badge(35+i,910+i*99,362,94,i==1?"FXAA":i==0?T("Выкл.","Off"):"FXAA +",cfg["AA"]==i);

@@ -62,12 +62,12 @@ internal sealed class GammaMixer : IDisposable
         throw new IOException(name);
     }
     readonly IntPtr[] header = new IntPtr[Count], data = new IntPtr[Count];
-    readonly int sz = Marshal.SizeOf(typeof(WaveHeader));
+    readonly int headerSize = Marshal.SizeOf(typeof(WaveHeader));
     /// <summary>
     /// The worker reads the flags field at this offset to see whether the device has finished a
     /// buffer.
     /// </summary>
-    readonly int fo = Marshal.OffsetOf(typeof(WaveHeader), "flags").ToInt32();
+    readonly int flagsOffset = Marshal.OffsetOf(typeof(WaveHeader), "flags").ToInt32();
     readonly short[][] tracks = new short[3][], sounds = new short[3][];
     public static string[] titles = new[] { "Iron Hulk", "Anger Management", "Iron Hulk  /  Combat" };
     short[] block = new short[Samples];
@@ -108,11 +108,11 @@ internal sealed class GammaMixer : IDisposable
             // found by polling header flags.
             Require(waveOutOpen(out h, uint.MaxValue, ref format, IntPtr.Zero, IntPtr.Zero, 0));
             for (int i = 0; i < Count; i++) {
-                data[i] = Marshal.AllocHGlobal(Samples * 2); header[i] = Marshal.AllocHGlobal(sz);
+                data[i] = Marshal.AllocHGlobal(Samples * 2); header[i] = Marshal.AllocHGlobal(headerSize);
                 // Each header is prepared once and reused; opened counts prepared headers so
                 // cleanup unprepares only those.
                 Marshal.StructureToPtr(new WaveHeader { data = data[i], length = Samples * 2 }, header[i], false);
-                Require(waveOutPrepareHeader(h, header[i], sz)); opened++;
+                Require(waveOutPrepareHeader(h, header[i], headerSize)); opened++;
             }
             Record("Opened Windows audio, stereo 32000 Hz. Track " + names[idx]);
             int turn = 0;
@@ -121,7 +121,7 @@ internal sealed class GammaMixer : IDisposable
                 // Until all four buffers have been queued once any can be filled; after that the
                 // loop waits in 3 ms steps for the done bit on the next buffer in turn, keeping
                 // playback order.
-                if (sent >= Count && (Marshal.ReadInt32(header[b], fo) & 1) == 0) { Thread.Sleep(3); continue; }
+                if (sent >= Count && (Marshal.ReadInt32(header[b], flagsOffset) & 1) == 0) { Thread.Sleep(3); continue; }
                 int picked = Interlocked.Exchange(ref queued, -1);
                 // A new selection restarts the track from the beginning and from silence, so it
                 // fades in.
@@ -151,7 +151,7 @@ internal sealed class GammaMixer : IDisposable
                     block[i] = (short)Math.Max(-32768, Math.Min(32767, v));
                 }
                 Marshal.Copy(block, 0, data[b], Samples);
-                Require(waveOutWrite(h, header[b], sz));
+                Require(waveOutWrite(h, header[b], headerSize));
                 sent++; turn = (b + 1) % Count;
                 // Logs once after 85 buffers, about 1.7 s, then every 1500, about 30 s; the count
                 // excludes the four still queued.
@@ -162,7 +162,7 @@ internal sealed class GammaMixer : IDisposable
         finally {
             // Reset hands back queued buffers so they can be unprepared before closing; skipped
             // when the device never opened.
-            if (h != IntPtr.Zero) { waveOutReset(h); for (int i = 0; i < opened; i++) waveOutUnprepareHeader(h, header[i], sz); waveOutClose(h); }
+            if (h != IntPtr.Zero) { waveOutReset(h); for (int i = 0; i < opened; i++) waveOutUnprepareHeader(h, header[i], headerSize); waveOutClose(h); }
             for (int i = 0; i < Count; i++) { if (header[i] != IntPtr.Zero) Marshal.FreeHGlobal(header[i]); if (data[i] != IntPtr.Zero) Marshal.FreeHGlobal(data[i]); }
         }
     }

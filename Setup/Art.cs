@@ -22,7 +22,7 @@ static class Art
     internal static readonly Color Faint = Color.FromArgb(152, 176, 168);
     internal static readonly Color Ink = Color.FromArgb(9, 15, 17);
     static readonly PrivateFontCollection fonts = new PrivateFontCollection();
-    static readonly Dictionary<string, Font> text = new Dictionary<string, Font>();
+    static readonly Dictionary<string, Font> faces = new Dictionary<string, Font>();
     /// <summary>
     /// Holds the unmanaged copies of the font data; `AddMemoryFont` needs that memory to stay valid
     /// while the collection is in use, so it is never freed.
@@ -61,14 +61,14 @@ static class Art
     public static Font Font(int n, bool black = false)
     {
         string key = n + "_" + black;
-        if (!text.ContainsKey(key))
+        if (!faces.ContainsKey(key))
         {
             FontFamily family = black ? display : body;
             FontStyle style = black ? FontStyle.Italic : FontStyle.Regular;
             if (!family.IsStyleAvailable(style)) style = FontStyle.Regular;
-            text.Add(key, new Font(family, n, style, GraphicsUnit.Pixel));
+            faces.Add(key, new Font(family, n, style, GraphicsUnit.Pixel));
         }
-        return text[key];
+        return faces[key];
     }
 
     public static void Draw(Graphics g, string t, float x, float y, int size, Color col, bool black = false)

@@ -432,7 +432,7 @@ internal sealed class GammaSetup:Form
         hot.Clear(); Poster();
         TextAt("PROJECT GAMMA",470,31,15,dim,true); Box(618,29,79,24,green); TextAt("BETA  1",633,32,14,ink,true);
         if(!busy) Button(3,891,22,66,34,english?"EN":"RU");
-        Color exitColor=Hot(1,968,11,45,56)?green:dim; Line(981,44,996,44,exitColor,2);
+        Color minimizeColor=Hot(1,968,11,45,56)?green:dim; Line(981,44,996,44,minimizeColor,2);
         Color closeColor=Hot(2,1019,11,50,56)?green:dim; Line(1035,31,1049,45,closeColor,2); Line(1035,45,1049,31,closeColor,2);
         Line(470,71,1034,71,Color.FromArgb(55,70,70),1);
         if(!busy && !done)

@@ -86,14 +86,14 @@ internal static class Music
         // The bank header holds the clip count at +4 and the header-table size at +8; the table
         // starts at +24, and the clip data follows it.
         int hdr = off + 24, dat = hdr + BitConverter.ToInt32(src, off + 8), n = BitConverter.ToInt32(src, off + 4);
-        float[][] ss = new float[n][];
+        float[][] clips = new float[n][];
         for (int i = 0; i < n; i++)
         {
             cancel.ThrowIfCancellationRequested();
             int len = BitConverter.ToInt32(src, hdr + 36);
             // Only the listed clips are decoded, once each even if they repeat, but every clip's
             // length still advances dat.
-            if (Array.IndexOf(seq, i) >= 0) ss[i] = Piece(src, dat, len, BitConverter.ToInt32(src, hdr + 52));
+            if (Array.IndexOf(seq, i) >= 0) clips[i] = Piece(src, dat, len, BitConverter.ToInt32(src, hdr + 52));
             dat += len;
             hdr += BitConverter.ToUInt16(src, hdr);
         }
@@ -110,7 +110,7 @@ internal static class Music
             foreach (int it in seq)
             {
                 cancel.ThrowIfCancellationRequested();
-                float[] piece = ss[it]; byte[] raw = new byte[512000];
+                float[] piece = clips[it]; byte[] raw = new byte[512000];
                 for (int s = 0; s < piece.Length; s++)
                 {
                     int ch = s & 1;
