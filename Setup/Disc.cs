@@ -296,8 +296,7 @@ internal sealed class Disc
                 // directory path still throws.
                 if (e.Name.Length == 0) continue;
                 if (IsImage(k)) images.Add(e);
-                var entry = e;
-                Register(k, new Part { Size = entry.Length, Open = entry.Open });
+                Register(k, new Part { Size = e.Length, Open = e.Open });
             }
             // A ZIP holding game files is imported directly. Otherwise it must hold exactly one
             // disc image, which is extracted and parsed.
@@ -508,11 +507,11 @@ internal sealed class Disc
             // is rebuilt from WAVEBANK.ARC.
             foreach (Item item in disc.catalog.Where(x => x.Name == "default.xex" || x.Name == "data/xenon/WAVEBANK.ARC"))
             {
-                string p = Canonical(Path.Combine(dest, Disc.DiscFolder), item.Name); CheckFolders(dest, p);
+                string p = Canonical(Path.Combine(dest, DiscFolder), item.Name); CheckFolders(dest, p);
                 using (FileStream s = ReadFile(p)) using (SHA256 h = SHA256.Create())
                     if (s.Length != item.Bytes || BitConverter.ToString(h.ComputeHash(s)).Replace("-", "") != item.Hash) throw new IOException(en ? "The disc files have changed." : "Файлы игры изменились.");
             }
-            disc.InstallApp(Path.Combine(dest, Disc.DiscFolder), true);
+            disc.InstallApp(Path.Combine(dest, DiscFolder), true);
             string[] files = Directory.GetFiles(staging, "*", SearchOption.AllDirectories);
             foreach (string from in files)
             {
