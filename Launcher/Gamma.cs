@@ -429,7 +429,7 @@ internal sealed class Gamma : Form {
   Label(T("Язык лаунчера","Launcher language"),678,461,18,light);Badge(28,990,450,205,T("Русский","English"),true);Label(T("Перевод игры в работе. Сохранения общие.","Game translation in progress. Both languages share saves."),678,550,15,mutedC);
  }
  void About(){
-  Head(T("О проекте","About"),"Project Gamma   /   Beta 1   /   v0.1.2   /   Windows x64");
+  Head(T("О проекте","About"),"Project Gamma   /   Beta 1   /   v" + VersionInfo.Number + "   /   Windows x64");
   Badge(75,924,98,303,checking?T("Проверяем…","Checking…"):T("Проверить обновления","Check for updates"),true);
   Panel(48,189,576,446);Panel(645,189,585,446);
   Section(T("Команда и исходники","Team and sources"),76,215);Label("QuateTia",76,260,24,light,2);Label(T("Лаунчер, управление, значки и вывод Full HD.","Launcher, controls, button art and Full HD output."),76,300,16,mutedC);Label("Edge of Reality   /   SEGA",76,342,17,light);Label(T("Оригинальная игра для Xbox 360.","Original game for Xbox 360."),76,372,16,mutedC);
@@ -538,7 +538,7 @@ internal sealed class Gamma : Form {
    if (FindGame() != IntPtr.Zero) { notice = T("Закрой игру и проверь обновления снова.", "Close the game and retry."); return; }
    UpdateChannel.Apply(folder, offer.version);
    Close();
-  } catch (FileNotFoundException) { notice = T("Канал релизов пока недоступен. Установлена версия ", "Release channel unavailable. Installed version ") + "0.1.2"; }
+  } catch (FileNotFoundException) { notice = T("Канал релизов пока недоступен. Установлена версия ", "Release channel unavailable. Installed version ") + VersionInfo.Number; }
   catch (System.Security.Cryptography.CryptographicException) { notice = T("Подпись не прошла проверку. Обновление отменено.", "Signature verification failed. Update cancelled."); }
   catch (Exception) { notice = T("Обновление недоступно. Файлы игры не изменены.", "Update unavailable. Game files were not changed."); }
   finally { checking = false; if (!IsDisposed) Invalidate(); }

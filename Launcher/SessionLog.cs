@@ -263,7 +263,7 @@ internal sealed class SessionLog : IDisposable
     /// </summary>
     public string Report()
     {
-        var s = new StringBuilder("Project Gamma  /  0.1.2  /  Windows x64\r\n");
+        var s = new StringBuilder("Project Gamma  /  " + VersionInfo.Number + "  /  Windows x64\r\n");
         if (Regex.IsMatch(Started, @"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d$")) s.AppendLine(Started);
         if (Regex.IsMatch(Mode, @"^D3D12  \d{3,4}p -> \d{3,4}p  FX \d{4}p  Direct (on|off)$")) s.AppendLine(Mode);
         var m = Adapter.Match(adapterLine);

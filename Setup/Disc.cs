@@ -486,7 +486,7 @@ internal sealed class Disc
         if (!Installed(dest)) throw new IOException(en ? "Select the folder containing an installed copy of Gamma." : "Выбери папку установленной беты Gamma.");
         string old = File.ReadAllText(Path.Combine(dest, "Gamma.version")).Trim();
         // Version parsing throws on a malformed version file, which also stops the update.
-        if (new Version(old) > new Version("0.1.2")) throw new IOException(en ? "A newer version is installed." : "Уже установлена более новая версия.");
+        if (new Version(old) > new Version(VersionInfo.Number)) throw new IOException(en ? "A newer version is installed." : "Уже установлена более новая версия.");
         // Processes whose module path cannot be read are ignored; one running from inside dest
         // stops the update.
         foreach (var process in Process.GetProcessesByName("incredible_hulk"))

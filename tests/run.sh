@@ -27,7 +27,7 @@ release() { python3 stubs/release_server.py out "$1" 18421 $2 & pid=$!; sleep 1;
 [ "$(release 0.2.0 --bad-digest)" = "bad digest" ] || fail "update: wrong digest accepted"
 [ "$(GAMMA_RELEASES=http://127.0.0.1:18421 mono out/update-test.exe)" = "unavailable" ] || fail "update: channel down"
 # Session log: rotation, exit code and crash report, report rules, saved summary, redaction, failed launch.
-mcs -nologo -out:out/sessionlog-test.exe tests/SessionLogTest.cs Launcher/SessionLog.cs
+mcs -nologo -out:out/sessionlog-test.exe tests/SessionLogTest.cs Launcher/SessionLog.cs Setup/VersionInfo.cs
 mono out/sessionlog-test.exe "$app/Gamma/Direct/incredible_hulk.exe" || fail "session log"
 # Setup installs from the made-up game copy as a folder, a ZIP and a disc image (destination typed with a
 # trailing separator), and builds the music.
@@ -51,7 +51,7 @@ mkdir "$t/only" "$t/two"; python3 -c "import zipfile; zipfile.ZipFile('$t/only/i
 setup --install "$t/only" "$t/x" && cmp -s out/game/default.xex "$t/x/$game/default.xex" || fail "install from a ZIP of the image"
 ln out/game.iso "$t/two/a.iso"; ln out/game.zip "$t/two/b.zip"; ! setup --install "$t/two" "$t/y" || fail "two archives accepted"
 # Disc.manifest rules: 115 rows with default.xex first, and safe paths.
-manifest() { mcs -nologo -out:out/disc-test.exe -r:System.IO.Compression -resource:out/Package.zip,Package.zip -resource:"$1",Disc.manifest tests/DiscTest.cs Setup/Disc.cs Setup/Music.cs; mono out/disc-test.exe out/game "$t/m"; }
+manifest() { mcs -nologo -out:out/disc-test.exe -r:System.IO.Compression -resource:out/Package.zip,Package.zip -resource:"$1",Disc.manifest tests/DiscTest.cs Setup/Disc.cs Setup/Music.cs Setup/VersionInfo.cs; mono out/disc-test.exe out/game "$t/m"; }
 head -114 out/Disc.manifest > "$t/short"; sed '1{h;d};2G' out/Disc.manifest > "$t/order"; sed '$s/ data.*/ data\/..\/x/' out/Disc.manifest > "$t/unsafe"
 [ "$(manifest "$t/short")" = "InvalidDataException: Disc.manifest" ] && [ "$(manifest "$t/order")" = "InvalidDataException: Disc.manifest" ] || fail "manifest count or order"
 [ "$(manifest "$t/unsafe")" = "InvalidDataException: Unsafe path in archive." ] && [ "$(manifest out/Disc.manifest)" = installed ] || fail "manifest paths"
