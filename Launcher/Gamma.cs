@@ -82,13 +82,13 @@ internal sealed class Gamma : Form {
  static Color C(int x) { return Color.FromArgb(255, x >> 16, (x >> 8) & 255, x & 255); }
  static Color Alpha(Color c, int a) { return Color.FromArgb(Math.Max(0, Math.Min(255, a)), c); }
  Bitmap Img(string file) { if (!images.ContainsKey(file)) images.Add(file, new Bitmap(A(file))); return images[file]; }
- Font F(int n, int style) {
-  string key = n+"."+style;
+ Font F(int size, int style) {
+  string key = size+"."+style;
   if (!faces.ContainsKey(key)) {
    FontFamily family = style == 2 ? heavy : style == 1 ? condensed : body;
    var fs = style == 2 ? FontStyle.Italic : style == 1 ? FontStyle.Bold : FontStyle.Regular;
    if (!family.IsStyleAvailable(fs)) fs = FontStyle.Regular;
-   faces.Add(key, new Font(family, n, fs, GraphicsUnit.Pixel));
+   faces.Add(key, new Font(family, size, fs, GraphicsUnit.Pixel));
   }
   return faces[key];
  }
@@ -252,7 +252,7 @@ internal sealed class Gamma : Form {
   returnWhenClosed = true;
   if (cfg["Minimize"] != 0 && tab != 5) WindowState = FormWindowState.Minimized;
  }
- void Toggle(string n) { Put(n, cfg[n] == 0 ? 1 : 0); }
+ void Toggle(string key) { Put(key, cfg[key] == 0 ? 1 : 0); }
  void Act(int id) {
   notice = "";
   try {
@@ -308,7 +308,7 @@ internal sealed class Gamma : Form {
    else g.DrawString(t,F(size,style),b,x,y,f);
   }
  }
- void Line(Color c,int x,int y,int a,int b,float thick=1){ using(Pen p=new Pen(c,thick))g.DrawLine(p,x,y,a,b); }
+ void Line(Color c,int x,int y,int x2,int y2,float thick=1){ using(Pen p=new Pen(c,thick))g.DrawLine(p,x,y,x2,y2); }
  void Fill(Color c,int x,int y,int w,int h){ using(SolidBrush b=new SolidBrush(c))g.FillRectangle(b,x,y,w,h); }
  void Grad(int x,int y,int w,int h,Color top,Color bottom,float angle=90){ using(LinearGradientBrush b=new LinearGradientBrush(new Rectangle(x-1,y-1,w+2,h+2),top,bottom,angle))g.FillRectangle(b,x,y,w,h); }
  GraphicsPath Shape(int x,int y,int w,int h,int cut,int lean){

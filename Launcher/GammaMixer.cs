@@ -45,9 +45,9 @@ internal sealed class GammaMixer : IDisposable
     /// chunk of the other type is returned as 16-bit values, and reaching the end without it
     /// throws.
     /// </summary>
-    short[] Read(string d, string name)
+    short[] Read(string folder, string name)
     {
-        using (var r = new BinaryReader(File.OpenRead(Path.Combine(d, name + ".wav"))))
+        using (var r = new BinaryReader(File.OpenRead(Path.Combine(folder, name + ".wav"))))
         {
             if (r.ReadUInt32() != 0x46464952u) throw new IOException(name); r.ReadInt32();
             if (r.ReadUInt32() != 0x45564157u) throw new IOException(name);
@@ -83,11 +83,11 @@ internal sealed class GammaMixer : IDisposable
         try { File.AppendAllText(log, DateTime.Now.ToString("HH:mm:ss") + " " + line + Environment.NewLine); }
         catch {}
     }
-    public GammaMixer(string d, string report, int first)
+    public GammaMixer(string folder, string report, int first)
     {
         log = report;
         idx = Math.Max(0, Math.Min(2, first));
-        worker = new Thread(() => Run(d)) { IsBackground = true, Name = "Gamma Audio" };
+        worker = new Thread(() => Run(folder)) { IsBackground = true, Name = "Gamma Audio" };
         worker.Start();
     }
     void Require(int value) { if (value != 0) throw new IOException("waveOut " + value); }
@@ -96,13 +96,13 @@ internal sealed class GammaMixer : IDisposable
     /// </summary>
     public void Select(int choice) { Interlocked.Exchange(ref queued, (choice + tracks.Length) % tracks.Length); }
     public void Click(int id) { Interlocked.Exchange(ref action, id); }
-    void Run(string d)
+    void Run(string folder)
     {
         int sent = 0, opened = 0, peak = 0; double level = 0;
         try
         {
             string[] names = { "gamma", "anger", "iron" }, events = { "tick", "switch", "start" };
-            for (int i = 0; i < 3; i++) { tracks[i] = Read(d, names[i]); sounds[i] = Read(d, events[i]); }
+            for (int i = 0; i < 3; i++) { tracks[i] = Read(folder, names[i]); sounds[i] = Read(folder, events[i]); }
             var format = new WaveFormat { tag = 1, channels = 2, rate = 32000, bytes = 128000, align = 4, bits = 16 };
             // uint.MaxValue asks for the default mapper; with no callback, finished buffers are
             // found by polling header flags.

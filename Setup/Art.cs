@@ -58,15 +58,15 @@ static class Art
     /// once. Callers must not dispose the result. Black text asks for italic and falls back to
     /// regular if the family lacks it.
     /// </summary>
-    public static Font Font(int n, bool black = false)
+    public static Font Font(int size, bool black = false)
     {
-        string key = n + "_" + black;
+        string key = size + "_" + black;
         if (!faces.ContainsKey(key))
         {
             FontFamily family = black ? display : body;
             FontStyle style = black ? FontStyle.Italic : FontStyle.Regular;
             if (!family.IsStyleAvailable(style)) style = FontStyle.Regular;
-            faces.Add(key, new Font(family, n, style, GraphicsUnit.Pixel));
+            faces.Add(key, new Font(family, size, style, GraphicsUnit.Pixel));
         }
         return faces[key];
     }

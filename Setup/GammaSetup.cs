@@ -385,21 +385,21 @@ internal sealed class GammaSetup:Form
         catch(Exception ex) { error = ex.Message; }
         finally { busy = false; LayoutFields(); job.Dispose(); job = null; Invalidate(); }
     }
-    void TextAt(string s, int x,int y,int n, Color c, bool black = false)
+    void TextAt(string s, int x,int y,int size, Color c, bool black = false)
     {
-        Art.Draw(g,s,x,y,n,c,black);
+        Art.Draw(g,s,x,y,size,c,black);
     }
     void Box(int x,int y,int w,int h, Color c)
     {
         using(SolidBrush brush=new SolidBrush(c)) g.FillRectangle(brush,x,y,w,h);
     }
-    void Line(int x,int y,int X,int Y, Color c, int n = 1)
+    void Line(int x,int y,int x2,int y2, Color c, int thick = 1)
     {
-        using(Pen pen=new Pen(c,n)) g.DrawLine(pen,x,y,X,Y);
+        using(Pen pen=new Pen(c,thick)) g.DrawLine(pen,x,y,x2,y2);
     }
-    void Info(string s, int x,int y,int w,int h,int n,Color c)
+    void Info(string s, int x,int y,int w,int h,int size,Color c)
     {
-        using(SolidBrush brush = new SolidBrush(c)) using(StringFormat format = new StringFormat(StringFormat.GenericTypographic)) { format.Trimming = StringTrimming.EllipsisCharacter; g.DrawString(s,Art.Font(n),brush,new RectangleF(x,y,w,h),format); }
+        using(SolidBrush brush = new SolidBrush(c)) using(StringFormat format = new StringFormat(StringFormat.GenericTypographic)) { format.Trimming = StringTrimming.EllipsisCharacter; g.DrawString(s,Art.Font(size),brush,new RectangleF(x,y,w,h),format); }
     }
     /// <summary>
     /// Registers id's rectangle in design units for this frame and reports whether it is hovered or
