@@ -349,7 +349,7 @@ internal sealed class Gamma : Form {
  }
  void Metal(string text,int x,int y,int w,int h,bool accent){
   using(GraphicsPath p=new GraphicsPath()){
-   p.AddString(text,heavy,2,112,new PointF(0,0),StringFormat.GenericTypographic);var b=p.GetBounds();float sx=w/b.Width,sy=h/b.Height;using(Matrix m=new Matrix(sx,0,0,sy,x-b.X*sx,y-b.Y*sy))p.Transform(m);
+   p.AddString(text,heavy,(int)FontStyle.Italic,112,new PointF(0,0),StringFormat.GenericTypographic);var b=p.GetBounds();float sx=w/b.Width,sy=h/b.Height;using(Matrix m=new Matrix(sx,0,0,sy,x-b.X*sx,y-b.Y*sy))p.Transform(m);
    using(Pen dark=new Pen(C(0x05100D),10){LineJoin=LineJoin.Round})g.DrawPath(dark,p);using(Pen edge=new Pen(C(0xE6EFDC),2.6f){LineJoin=LineJoin.Round})g.DrawPath(edge,p);
    using(LinearGradientBrush b2=new LinearGradientBrush(new Rectangle(x,y-1,w,h+2),Color.White,ink,90){InterpolationColors=new ColorBlend(5){Colors=accent?new[]{C(0xEAFFB0),C(0xBBFF4B),C(0x78B010),C(0xA3E928),C(0x496A09)}:new[]{Color.White,C(0xB9C9C8),C(0x495D5E),C(0xA3BABE),C(0x647778)},Positions=new[]{0,.45f,.485f,.81f,1}}})g.FillPath(b2,p);
    var clip=g.Save();g.SetClip(p);for(int i=1;i<h;i+=3)Line(Alpha(Color.Black,28),x,y+i,x+w,y+i);

@@ -139,7 +139,7 @@ internal sealed class GammaMixer : IDisposable
                     if (level > .0001) {
                         // At the end of a track playback moves on to the next of the three instead
                         // of repeating.
-                        if (pos >= tracks[idx].Length) { pos = 0; idx = (idx + 1) % 3; Record("Loop " + names[idx]); }
+                        if (pos >= tracks[idx].Length) { pos = 0; idx = (idx + 1) % tracks.Length; Record("Loop " + names[idx]); }
                         v = (int)(tracks[idx][pos++] * level);
                     }
                     if (fx >= 0) {
