@@ -69,8 +69,8 @@ internal sealed class Gamma : Form {
  [DllImport("user32.dll")] static extern IntPtr SendMessage(IntPtr w, int m, IntPtr wp, IntPtr lp);
 
  void LoadPref() {
-  string keys = "Russian Keyboard PreferKeyboard Fullscreen Vsync AA Aniso Sensitivity Mouse Music Sounds Live Sparks MusicVol SfxVol Threads Hints Width Minimize FX4K SceneScale DirectColor IntegratedGPU";
-  var names = keys.Split(' '); int[] defs = {1,1,0,0,1,0,3,150,1,1,1,1,1,30,35,3,1,1920,1,1,2,1,0};
+  var names = "Russian Keyboard PreferKeyboard Fullscreen Vsync AA Aniso Sensitivity Mouse Music Sounds Live Sparks MusicVol SfxVol Threads Hints Width Minimize FX4K SceneScale DirectColor IntegratedGPU".Split(' ');
+  int[] defs = {1,1,0,0,1,0,3,150,1,1,1,1,1,30,35,3,1,1920,1,1,2,1,0};
   for (int i = 0; i < names.Length; i++) cfg[names[i]] = (int)GetPrivateProfileInt("PC", names[i], defs[i], ini);
  }
  void Put(string key, int value) {

@@ -117,11 +117,10 @@ internal sealed class GammaMixer : IDisposable
             Record("Opened Windows audio, stereo 32000 Hz. Track " + names[idx]);
             int turn = 0;
             while (!close) {
-                int b = turn;
                 // Until all four buffers have been queued once any can be filled; after that the
                 // loop waits in 3 ms steps for the done bit on the next buffer in turn, keeping
                 // playback order.
-                if (sent >= Count && (Marshal.ReadInt32(header[b], flagsOffset) & 1) == 0) { Thread.Sleep(3); continue; }
+                if (sent >= Count && (Marshal.ReadInt32(header[turn], flagsOffset) & 1) == 0) { Thread.Sleep(3); continue; }
                 int picked = Interlocked.Exchange(ref queued, -1);
                 // A new selection restarts the track from the beginning and from silence, so it
                 // fades in.
@@ -150,9 +149,9 @@ internal sealed class GammaMixer : IDisposable
                     // size.
                     block[i] = (short)Math.Max(-32768, Math.Min(32767, v));
                 }
-                Marshal.Copy(block, 0, data[b], Samples);
-                Require(waveOutWrite(h, header[b], headerSize));
-                sent++; turn = (b + 1) % Count;
+                Marshal.Copy(block, 0, data[turn], Samples);
+                Require(waveOutWrite(h, header[turn], headerSize));
+                sent++; turn = (turn + 1) % Count;
                 // Logs once after 85 buffers, about 1.7 s, then every 1500, about 30 s; the count
                 // excludes the four still queued.
                 if (sent == 85 || sent % 1500 == 0) { Record("Returned buffers " + (sent - Count) + ", peak " + peak + ", source " + names[idx] + ", volume " + musicLevel); peak = 0; }

@@ -321,7 +321,7 @@ internal sealed class GammaSetup:Form
     }
     void Shortcut(string folder)
     {
-        Type type = Type.GetTypeFromProgID("WScript.Shell"); dynamic shell = Activator.CreateInstance(type);
+        dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
         string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Project Gamma Beta 1.lnk");
         // An existing desktop shortcut with this name is left untouched.
         if(File.Exists(path)) return;
